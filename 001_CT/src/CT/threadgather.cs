@@ -40,11 +40,15 @@ namespace CT
 
 		public static void Detect()
 		{
+			Detect(Thread.CurrentThread);
 		}
 
 
 		public static void Detect(Thread c)
 		{
+			Monitor.Enter(threadlist);
+			try { threadlist[c.ManagedThreadId] = new WeakReference(c); }
+			finally { Monitor.Exit(threadlist); }
 		}
 
 	}

@@ -35,7 +35,7 @@ namespace uli
         BigInteger value = BigInteger.Parse(suff_string);
         // For example, a remainder of 5 gives 93, written as "93". A remainder of 96 gives 2,
         // written as "02".
-        uint last = (uint)(98 - (uint)(value % (BigInteger)(97)));
+        uint last = (uint)(98 - (uint)(value % (uint)(97)));
         return preliminary + last.ToString("D2");
       }
       catch (Exception exc)

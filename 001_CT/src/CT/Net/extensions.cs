@@ -1,7 +1,7 @@
 using System.Linq;
 using System.IO;
 
-namespace CT.Net
+namespace CT
 {
 	public static class Extensions
 	{

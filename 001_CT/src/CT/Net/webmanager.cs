@@ -874,7 +874,8 @@ namespace CT.Net
     void Start2(object ign)
     {
       ThreadGather.Detect();
-      Start();
+      try { Start(); }
+      catch (Exception ex) { DispatchError(ex, false); }
     }
 
     /// <summary>
