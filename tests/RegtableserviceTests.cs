@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -22,22 +21,7 @@ namespace CT.Tests
 
         int Run(out string output, params string[] args)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Regtableservice.exe");
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args))
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            psi.EnvironmentVariables["COMADMIN_CATALOG"] = Path.Combine(folder, "catalog.xml");
-            psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(folder, "eventlog");
-            using (Process p = Process.Start(psi))
-            {
-                p.StandardInput.Close();
-                output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return p.ExitCode;
-            }
+            return Programs.Run("Regtableservice.exe", folder, string.Empty, out output, args);
         }
 
         XElement Application()

@@ -168,6 +168,23 @@ namespace CT.Tests
         }
 
         [Fact]
+        public void TableClientAnswersEachLine()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ct-tests-client-" + Guid.NewGuid());
+            using (Server s = new Server())
+            {
+                s.Files["/rates.csv"] = Rates;
+                string output;
+                Programs.Run("TableClient.exe", folder, "Lookup " + s.Url + "rates.csv 700 80 = =\nTestLog two  spaces\nNone\n", out output);
+                Assert.Contains("<col name=\"80\">1.25</col>", output);
+                Assert.Contains("<testlog message=\"two  spaces\"", output);
+                Assert.Contains("No member named 'None'.", output);
+                Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "eventlog", "TableLookup"), "*.log").Length);
+            }
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void UliComesFromULIServices()
         {
             Assert.Equal("10Bx939c5543TqA1144M999143X38", svc.ULI("10Bx939c5543TqA1144M", "999143X"));
