@@ -121,7 +121,7 @@ namespace CT.Tests
                 Assert.Equal(svc.Version, x.Attribute("version").Value);
                 XElement t = x.Elements("table").Single(e => e.Attribute("url").Value == url);
                 Assert.Equal(6, t.Descendants("col").Count());
-                Assert.Equal(new long[] { 50, 0 }, Logged(url));
+                Assert.Equal(new long[] { (long)LogCodes.SuccessfulFirstTimeLoad, 0 }, Logged(url));
             }
         }
 

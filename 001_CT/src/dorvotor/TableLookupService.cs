@@ -42,8 +42,8 @@ namespace dorvotor
 
         const int Attempts = 3;
         const int RetryDelayMS = 2000;
-        // WebManager's default MaxAge.
-        static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(120);
+        // A cached table is fetched again once it is older than WebManager's default MaxAge.
+        static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(new WebManager().MaxAge);
 
         protected override void Activate()
         {
