@@ -117,6 +117,19 @@ namespace CT.Tests
             t.Join();
             Assert.IsType<FatalException>(got);
             Assert.Equal("A URL has not been defined for the operation.", got.Message);
+
+            // A manager that has finished a fetch refuses a second one.
+            using (Server s = new Server())
+            {
+                s.Files["/once"] = "x";
+                WebManager used = new WebManager() { Url = s.Url + "once", TimeOut = TimeSpan.FromSeconds(5) };
+                used.FetchOrThrow();
+                t = new Thread(() => { try { used.FetchOrThrow(); } catch (Exception e) { got = e; } });
+                t.Start();
+                t.Join();
+            }
+            Assert.IsType<FatalException>(got);
+            Assert.StartsWith("WebManager cannot be reused", got.Message);
         }
 
         [Fact]

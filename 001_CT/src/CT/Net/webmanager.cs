@@ -74,7 +74,8 @@ namespace CT.Net
     public ARIProvider AskUserToRetry = NoAsk;
 
     /// <summary>
-    /// Set once a reply or error is being delivered. After that, Cancel does nothing and
+    /// Set under a lock on this manager by the first of a reply, an error or Cancel to deliver.
+    /// After that, Cancel does nothing, a later reply or request error is dropped, and
     /// BindRequest will not re-bind.
     /// </summary>
     bool finishing = false;
@@ -346,7 +347,7 @@ namespace CT.Net
     {
       // Setting this flag first stops a Cancel during the handler call from sending a second,
       // competing error.
-      finishing = true;
+      lock (this) { if (finishing) return; finishing = true; }
       try
       {
         Action<T> hndlr = replyhandler as Action<T>;
@@ -492,7 +493,7 @@ namespace CT.Net
         // A non-pool or STA caller starts the request on the thread pool, so the caller can block
         // on the event without the start running on its own thread.
         if(tobeavoided()!=null)
-          System.Threading.ThreadPool.QueueUserWorkItem(Start2);
+          System.Threading.ThreadPool.QueueUserWorkItem(Start2, evt);
         else
           Start();
 
@@ -525,7 +526,7 @@ namespace CT.Net
         replyhandler = new Action<string>(evt.TrySetString);
         OnError = new Action<Exception>(evt.TrySetFailed);
         if (tobeavoided() != null)
-          System.Threading.ThreadPool.QueueUserWorkItem(Start2);
+          System.Threading.ThreadPool.QueueUserWorkItem(Start2, evt);
         else
           Start();
         if (!evt.WaitOne(TimeOut))
@@ -557,7 +558,7 @@ namespace CT.Net
         OnError = new Action<Exception>(handle.TrySetFailed);
         if(tobeavoided()!=null)
         {
-          ThreadPool.QueueUserWorkItem(Start2);
+          ThreadPool.QueueUserWorkItem(Start2, handle);
         }
         else
         {
@@ -613,7 +614,7 @@ namespace CT.Net
     {
       if (!started) return; // doesn't count
       if (disposed) return;
-      if (finishing) return;
+      lock (this) { if (finishing) return; finishing = true; }
       _Cancel(new CancelException());
     }
 
@@ -871,11 +872,13 @@ namespace CT.Net
       BindRequest();
     }
 
-    void Start2(object ign)
+    void Start2(object evt)
     {
       ThreadGather.Detect();
+      // A refused start goes to the waiting caller's event, as it would have been thrown to a
+      // caller that starts the request itself.
       try { Start(); }
-      catch (Exception ex) { DispatchError(ex, false); }
+      catch (Exception ex) { ((SafeEvent)evt).TrySetFailed(ex); }
     }
 
     /// <summary>
@@ -1003,6 +1006,7 @@ namespace CT.Net
               return null; // returning null indicates the cached version is "here", no fresh needed at all
             }
           }
+          cached.Close();
           // With CacheOnly, a stale or undated cached copy returns null with alt unset.
           if (mustcache) return null;
           // A stale copy is revalidated instead of bypassed, so an unchanged resource can be
@@ -1049,24 +1053,25 @@ namespace CT.Net
       const int inf = -1; // infinity
       TimerCallback cb = (object act) =>
       {
-        // The timer is stopped and released before the action runs, so the action may schedule a
-        // new timer into inretry.
-        inretry.Change(inf, inf);
-        inretry.Dispose();
-        inretry = null;
+        // The timer is taken out of inretry, stopped and released before the action runs, so the
+        // action may schedule a new timer into inretry. If SimpleStop took it first, the retry was
+        // cancelled and the action is not run.
+        Timer t = Interlocked.Exchange(ref inretry, null);
+        if (t == null) return;
+        t.Change(inf, inf);
+        t.Dispose();
         ((Action) act)();
       };
-      inretry = new Timer(cb, doit,inf, inf);
-      inretry.Change(milli, inf);
+      inretry = new Timer(cb, doit, milli, inf);
     }
     void SimpleStop()
     {
-      if (inretry == null) return;
+      Timer t = Interlocked.Exchange(ref inretry, null);
+      if (t == null) return;
       try
       {
-        inretry.Change(-1, -1);
-        inretry.Dispose();
-        inretry = null;
+        t.Change(-1, -1);
+        t.Dispose();
       }
       catch { }
     }
@@ -1121,9 +1126,9 @@ namespace CT.Net
         }
         catch { }
       }      
-      // A manager in this state can no longer be cancelled. The finally block disposes it even if
-      // onerror throws.
-      finishing = true;
+      // A manager in this state can no longer be cancelled, and an error from the request after
+      // a Cancel is dropped. The finally block disposes it even if onerror throws.
+      lock (this) { if (allowrecovery && finishing) return; finishing = true; }
       try
       {
         if (onerror == null) return;
