@@ -35,7 +35,7 @@ namespace uli
         BigInteger value = BigInteger.Parse(suff_string);
         // For example, a remainder of 5 gives 93, written as "93". A remainder of 96 gives 2,
         // written as "02".
-        uint last = (uint)(98 - (uint)(value % (uint)(97)));
+        uint last = 98 - value % 97;
         return preliminary + last.ToString("D2");
       }
       catch (Exception exc)
@@ -54,7 +54,7 @@ namespace uli
       else if (char.IsLetter(c))
       {
         // Converted to upper case first, so lower-case letters map to the same values.
-        return (10 + (Convert.ToInt32(char.ToUpper(c) - 'A'))).ToString("D2").ToArray();
+        return (10 + char.ToUpper(c) - 'A').ToString("D2").ToArray();
       }
       throw new Exception("No conversion to digits for '" + c + "'.");
     }

@@ -1050,7 +1050,6 @@ namespace CT.Net
 
     void SimpleAfter(int milli, Action doit)
     {
-      const int inf = -1; // infinity
       TimerCallback cb = (object act) =>
       {
         // The timer is taken out of inretry, stopped and released before the action runs, so the
@@ -1058,11 +1057,11 @@ namespace CT.Net
         // cancelled and the action is not run.
         Timer t = Interlocked.Exchange(ref inretry, null);
         if (t == null) return;
-        t.Change(inf, inf);
+        t.Change(Timeout.Infinite, Timeout.Infinite);
         t.Dispose();
         ((Action) act)();
       };
-      inretry = new Timer(cb, doit, milli, inf);
+      inretry = new Timer(cb, doit, milli, Timeout.Infinite);
     }
     void SimpleStop()
     {
@@ -1070,7 +1069,7 @@ namespace CT.Net
       if (t == null) return;
       try
       {
-        t.Change(-1, -1);
+        t.Change(Timeout.Infinite, Timeout.Infinite);
         t.Dispose();
       }
       catch { }

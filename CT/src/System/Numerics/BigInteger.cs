@@ -43,7 +43,7 @@ namespace System.Numerics
                 word <<= 1;
                 if (carry)
                 {
-                    word |= 1;
+                    word |= bottom;
                 }
                 carry = nextcarry;
                 this.bits[i] = word;
@@ -57,7 +57,7 @@ namespace System.Numerics
             for (int i = nwords - 1; i >= 0; i--)
             {
                 uint word = this.bits[i];
-                bool nextcarry = (word & 0x00000001) != 0;
+                bool nextcarry = (word & bottom) != 0;
                 word >>= 1;
                 if (carry)
                 {
