@@ -298,40 +298,35 @@ namespace CT.Net
       ThreadGather.Detect();
       if (o == null) return;
 
-      Exception ex;
-      ex = o as Exception;
+      Exception ex = o as Exception;
       if (ex != null)
       {
         DispatchError(ex, true);
         return;
       }
 
-      string txt;
-      txt = o as string;
+      string txt = o as string;
       if(txt != null)
       {
         this.Dispatch(txt);
         return;
       }
 
-      byte[] dta;
-      dta = o as byte[];
+      byte[] dta = o as byte[];
       if (dta != null)
       {
         this.Dispatch(dta);
         return;
       }
 
-      XElement xml;
-      xml = o as XElement;
+      XElement xml = o as XElement;
       if (xml != null)
       {
         this.Dispatch(xml);
         return;
       }
 
-      Stream strm;
-      strm = o as Stream;
+      Stream strm = o as Stream;
       if(strm != null)
       {
         this.Dispatch(strm);
@@ -686,8 +681,7 @@ namespace CT.Net
         IDisposable toc = needcleanup.Pop();
         try { toc.Dispose(); } catch { }
       }
-      if (topost != null)
-        topost = null;
+      topost = null;
       AvoidCurrentThread = false;
     }
 
@@ -1148,7 +1142,7 @@ namespace CT.Net
     {
       // Any exception that is not marked IFatalException counts as recoverable, including a null
       // one.
-      if (ex != null && ex as IFatalException != null) return false;
+      if (ex is IFatalException) return false;
       return true;
     }
   }
