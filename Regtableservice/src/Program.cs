@@ -36,7 +36,7 @@ namespace Regtableservice
             bool is_ignore_errors = args.Select(c => c.ToUpper()).Any(g => g.StartsWith("E"));
 
             var helper = new RegistrationHelper();
-            int b = 0;
+            int exit_code = 0;
 
             if (is_uninstall)
             {
@@ -53,12 +53,12 @@ namespace Regtableservice
                 catch (Exception ee)
                 {
                     Console.WriteLine(ee.Message);
-                    b = 1;
+                    exit_code = 1;
                 }
 
                 if (is_pause) DoPause();
                 // With the e flag the exit code is always 0, even after an exception.
-                return is_ignore_errors ? 0 : b;
+                return is_ignore_errors ? 0 : exit_code;
             }
 
             if (is_config)
@@ -69,20 +69,15 @@ namespace Regtableservice
                 }
                 catch (Exception ee)
                 {
-                    b = 1;
+                    exit_code = 1;
                     Console.WriteLine(ee.Message);
                 }
 
                 if (is_pause) DoPause();
-                return is_ignore_errors ? 0 : b;
+                return is_ignore_errors ? 0 : exit_code;
             }
 
             Console.WriteLine("Installing...");
-            string d_conn, c_conn;
-
-            d_conn = null;
-            c_conn = null;
-
             try
             {
                 string currentPath = Process.GetCurrentProcess().MainModule.FileName;
@@ -106,15 +101,15 @@ namespace Regtableservice
                 catch (Exception ee)
                 {
                     Console.WriteLine(ee.Message);
-                    b = 1;
+                    exit_code = 1;
                 }
 
                 Console.WriteLine("installing COM+ service...");
 
-                // Null connection strings pass no target application name or type library path, so
+                // Null names pass no target application name or type library path, so
                 // FindOrCreateTargetApplication falls back to what the assembly declares.
-                d_conn = null; c_conn = null;
-                helper.InstallAssembly("dorvotor", ref d_conn, ref c_conn,
+                string application = null, tlb = null;
+                helper.InstallAssembly("dorvotor", ref application, ref tlb,
                                             InstallationFlags.FindOrCreateTargetApplication |
                                             InstallationFlags.ReconfigureExistingApplication |
                                             InstallationFlags.ReportWarningsToConsole);
@@ -129,11 +124,11 @@ namespace Regtableservice
             catch (Exception ee)
             {
                 Console.WriteLine(ee.Message);
-                b = 1;
+                exit_code = 1;
             }
 
             if (is_pause) DoPause();
-            return is_ignore_errors ? 0 : b;
+            return is_ignore_errors ? 0 : exit_code;
         }
 
         static void DoPause()

@@ -14,14 +14,14 @@ namespace CT
 
 		public static List<Thread> GetAllThreads()
 		{
-			List<Thread> al=new List<Thread>();
+			List<Thread> threads=new List<Thread>();
 			Monitor.Enter(threadlist);
 			try
 			{
 				// The entries are copied first because dead entries are removed from the
 				// dictionary while it is being walked.
-				List<KeyValuePair<int, WeakReference>> removals = threadlist.ToList();
-				foreach(KeyValuePair<int,WeakReference> kvp in removals)
+				List<KeyValuePair<int, WeakReference>> entries = threadlist.ToList();
+				foreach(KeyValuePair<int,WeakReference> kvp in entries)
 				{
 					if (!kvp.Value.IsAlive) { threadlist.Remove(kvp.Key); continue; }
 					Thread t=kvp.Value.Target as Thread;
@@ -30,9 +30,9 @@ namespace CT
 					// is tested again.
 					if (t == null) { threadlist.Remove(kvp.Key); continue; }
 					if (!t.IsAlive) { threadlist.Remove(kvp.Key); continue; }
-					al.Add(t);
+					threads.Add(t);
 				}
-				return al;
+				return threads;
 
 			}
 			finally { Monitor.Exit(threadlist); }

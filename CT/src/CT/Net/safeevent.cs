@@ -32,10 +32,10 @@ namespace CT.Net
 			catch (ObjectDisposedException) {}
 		}
 
-		public void TrySetFailed(Exception ign)
+		public void TrySetFailed(Exception ex)
 		{
 			// The result is stored before the event is signalled, so a woken waiter sees it.
-			Fired = ign;
+			Fired = ex;
 			TrySet();
 		}
 

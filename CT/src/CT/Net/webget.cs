@@ -89,8 +89,7 @@ namespace CT.Net
 			// This must run before any connection is made to take effect, which is why
 			// ConnectionLimit is locked once initialized.
 			System.Net.ServicePointManager.DefaultConnectionLimit = connectionlimit;
-			IWebProxy proxy = null;
-			proxy = System.Net.WebRequest.GetSystemWebProxy();
+			IWebProxy proxy = System.Net.WebRequest.GetSystemWebProxy();
 			if (proxy != null)
 				proxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
 			System.Net.WebRequest.DefaultWebProxy = proxy;
@@ -409,9 +408,9 @@ namespace CT.Net
 						}
 						else
 						{
-							byte[] ass=new byte[asbytes.Length];
-							Array.Copy(asbytes, ass, asbytes.Length);
-							ThreadPool.QueueUserWorkItem(bi.DispatchOb, ass);
+							byte[] copy=new byte[asbytes.Length];
+							Array.Copy(asbytes, copy, asbytes.Length);
+							ThreadPool.QueueUserWorkItem(bi.DispatchOb, copy);
 						}
 						break;
 					case 3:				// String
@@ -432,8 +431,8 @@ namespace CT.Net
 						{
 							// Each XML consumer except the last gets a deep copy, for the same
 							// reason.
-							System.Xml.Linq.XElement nue = new System.Xml.Linq.XElement(asxml);
-							ThreadPool.QueueUserWorkItem(bi.DispatchOb, nue);
+							System.Xml.Linq.XElement copy = new System.Xml.Linq.XElement(asxml);
+							ThreadPool.QueueUserWorkItem(bi.DispatchOb, copy);
 						}
 						break;
 				}

@@ -225,17 +225,17 @@ namespace System.Numerics
             }
             return l2;
         }
-        public uint Mod(uint modulus, ref BigInteger dividend)
+        public uint Mod(uint modulus, ref BigInteger quotient)
         {
             // Mod implements binary long division.
-            // It isn't fast but is simple. dividend[] is output.
-            dividend.Clear();
+            // It isn't fast but is simple. quotient is output.
+            quotient.Clear();
             // Avoid the attempt to divide by zero exception.
             if (modulus == 0)
             {
                 // With modulus zero, the quotient becomes all ones (zero minus one wraps) and the
                 // remainder 0xffffffff.
-                dividend.Subtract(BigInteger.One);
+                quotient.Subtract(BigInteger.One);
                 return 0xffffffff;
             }
             BigInteger bimodulus = new BigInteger(modulus);
@@ -245,11 +245,11 @@ namespace System.Numerics
             if (delta < 0) return remainder.bits[0];
             if (delta == 0)
             {
-                dividend.Add(BigInteger.One);
+                quotient.Add(BigInteger.One);
                 return 0;
             }
             // Expand the modulus until it's just over the bits left
-            // Double the dividend (free) for each time we double the
+            // Double the quotient bit (free) for each time we double the
             // divisor. 
             // This will break down the divisor into LOG2(a)-LOG2(modulus)
             // iterations.
@@ -271,7 +271,7 @@ namespace System.Numerics
                 int compare = remainder.compareTo(bimodulus);
                 if (compare == 0)
                 {
-                    dividend.Add(one);
+                    quotient.Add(one);
                     return 0;
                 }
 
@@ -280,7 +280,7 @@ namespace System.Numerics
                 if (compare > 0)
                 {
                     // If remainder exceeds the shifted modulus, subtract it.
-                    dividend.Add(one);
+                    quotient.Add(one);
                     remainder.Subtract(bimodulus);
                 }
 
@@ -319,14 +319,14 @@ namespace System.Numerics
         public override string ToString()
         {
             // Convert a BigInteger into ascii.
-            BigInteger str = this.Copy();
+            BigInteger rest = this.Copy();
             string ret = string.Empty;
-            BigInteger divisor = new BigInteger();
+            BigInteger quotient = new BigInteger();
             // Digits come out least significant first and are prepended; zero still gives "0"
             // because the loop runs once before testing the quotient.
             for (; ;)
             {
-                uint digit = str.Mod(10, ref divisor);
+                uint digit = rest.Mod(10, ref quotient);
                 char ch = '?';
                 switch (digit)
                 {
@@ -365,13 +365,13 @@ namespace System.Numerics
                 }
                 ret = ch.ToString() + ret;
                 
-                if (divisor.compareTo(BigInteger.Zero) == 0)
+                if (quotient.compareTo(BigInteger.Zero) == 0)
                 {
                     break;
                 }
 
                 // The quotient becomes the next value to divide by ten.
-                str = divisor.Copy();
+                rest = quotient.Copy();
             }
             return ret;
         }
@@ -383,8 +383,8 @@ namespace System.Numerics
         public static uint operator %(BigInteger a, uint modulus)
         {
             // Get the modulus of a BigInteger.
-            BigInteger divisor = new BigInteger();
-            return a.Mod(modulus, ref divisor);
+            BigInteger quotient = new BigInteger();
+            return a.Mod(modulus, ref quotient);
         }
 
     }
